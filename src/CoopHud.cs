@@ -72,7 +72,7 @@ namespace Celeste.Mod.LocalCoop {
 					continue;
 				}
 
-				if (info.Mode != CoopMode.Controller || !player.InControl)
+				if (info.Mode != CoopMode.Active || !player.InControl)
 					continue;
 				Vector2 screen = ToScreen(level, player.Center);
 				// the test uses the unclamped point, so a dot appears only while the player is

@@ -1,14 +1,14 @@
 /*
  * Options shown in the mod menu, each with a localisation key for its subtext. The defaults are
- * spectating on death, no player interaction, player one not on keyboard, coop enabled and up to
- * four players.
+ * coming back at the room's start on death, no player interaction, player one not on keyboard, coop
+ * enabled and up to four players.
  */
 namespace Celeste.Mod.LocalCoop;
 
 public class LocalCoopSettings : EverestModuleSettings {
     /// <summary>What the fallen do while the surviving player carries on.</summary>
     [SettingSubText("modoptions_localcoop_ondeath_sub")]
-    public DeathModes OnDeath { get; set; } = DeathModes.Spectator;
+    public DeathModes OnDeath { get; set; } = DeathModes.RoomStart;
 
     [SettingSubText("modoptions_localcoop_playerinteraction_sub")]
     public bool PlayerInteraction { get; set; } = false;
@@ -23,13 +23,4 @@ public class LocalCoopSettings : EverestModuleSettings {
     [SettingRange(2, 4)]
     [SettingSubText("modoptions_localcoop_maxplayers_sub")]
     public int MaxPlayers { get; set; } = 4;
-}
-
-/// <summary>
-/// Values for OnDeath; Spectator is the default.
-/// </summary>
-public enum DeathModes {
-    Spectator,
-
-    Respawn
 }

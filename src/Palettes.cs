@@ -444,7 +444,7 @@ public static class Palettes
                 var pixel = pixels[(y / scale) * source.Width + x / scale];
                 // Transparent pixels are painted in the divider colour so the gaps between frames
                 // stand out. Every other pixel is forced opaque with its stored channels.
-                output[y * cropWidth * scale + x] = pixel.A == 0 ? divider : new Color(pixel.R, pixel.G, pixel.B, 255);
+                output[y * cropWidth * scale + x] = pixel.A == 0 ? divider : new Color((int)pixel.R, pixel.G, pixel.B, 255);
             }
         }
 

@@ -103,9 +103,9 @@ public static class PlayerHooks {
         // early below.
         Coop.EndContext(level);
 
-        // A player in any mode other than Normal never runs the original update;
+        // A player in any mode other than Active never runs the original update;
         // Coop.UpdateInactive is called instead.
-        if (info.Mode != CoopMode.Normal) {
+        if (info.Mode != CoopMode.Active) {
             Coop.UpdateInactive(level, self, info);
             return;
         }
@@ -212,7 +212,7 @@ public static class PlayerHooks {
 
         // A bubbled or otherwise inactive player cannot die here; callers receive null and get no
         // dead body.
-        if (info.Mode != CoopMode.Normal)
+        if (info.Mode != CoopMode.Active)
             return null;
 
         // real is true only when the player is not already dead, the death is forced or the

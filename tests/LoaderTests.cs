@@ -1,0 +1,51 @@
+/*
+ * J1: the host loads the mod through everest.yaml, and unloading detaches every hook.
+ */
+using Celeste;
+using Celeste.Mod.LocalCoop;
+using Microsoft.Xna.Framework;
+using Monocle;
+using Xunit;
+
+namespace LocalCoop.Tests;
+
+public class LoaderTests {
+    static void WideRoom(Level level) {
+        level.Bounds = new Rectangle(0, 0, 640, 180);
+        level.DefaultSpawnPoint = new Vector2(60, 160);
+        level.Add(new Solid(new Vector2(0, 160), 640, 20, true));
+    }
+
+    [Fact]
+    public void LoadAttachesTheHooksAndUnloadDetachesThem() {
+        Level level = Host.Fresh(WideRoom);
+        MInput.GamePads[1].Attached = true;
+        Host.Step(2);
+        Assert.Same(LocalCoopModule.Instance, Host.Module);
+        Assert.Equal("0/1/-1/-1", CoopInput.Summary());
+        Player first = Host.P(0), second = Host.P(1);
+        Assert.Same(level, second.Scene);
+
+        // Loaded: the camera target is the mod's, the middle of both players held within 80 of
+        // the leader's own target (0 here), and a bubble's update runs the mod's, which floats
+        // toward its place 20 above its partner.
+        second.Position = new Vector2(400, 160);
+        Assert.Equal(80f, first.CameraTarget.X);
+        Coop.EnterBubble(level, second, Host.Info(1));
+        second.Position = new Vector2(100, 60);
+        Host.Step(60);
+        Assert.InRange(second.Y, 136f, 144f);
+
+        Host.Unload();
+        try {
+            // Unloaded: only the stand-in's own bodies run, so the bubble falls like any player,
+            // and the camera target is the player's own.
+            Host.Step(60);
+            Assert.InRange(second.Y, 159f, 161f);
+            Assert.Equal(0f, first.CameraTarget.X);
+        }
+        finally {
+            Host.Load();
+        }
+    }
+}
