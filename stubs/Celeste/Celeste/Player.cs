@@ -156,7 +156,8 @@ namespace Celeste {
     }
 
     public class Player : Actor {
-        public enum IntroTypes { Transition, Respawn, None }
+        /// <summary>How the player enters a room; here every intro but Respawn starts in the normal state.</summary>
+        public enum IntroTypes { Transition, Respawn, None, WakeUp }
 
         public const int StNormal = 0, StClimb = 1, StDash = 2, StSwim = 3, StIntroRespawn = 4, StStarFly = 5, StReflectionFall = 6, StDummy = 7;
         public const float MaxRun = 90f, RunAccel = 1000f, AirMult = 0.65f, Gravity = 900f, MaxFall = 160f;
