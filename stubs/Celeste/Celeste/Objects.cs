@@ -54,6 +54,33 @@ static class Objects {
         return sprite;
     }
 
+    /// <summary>Counts a used pickup's respawn down; at zero it is touchable and lit again.</summary>
+    public static float Respawn(Entity pickup, float timer, VertexLight light, BloomPoint bloom) {
+        if (timer <= 0f || (timer -= Engine.DeltaTime) > 0f)
+            return Math.Max(timer, 0f);
+        pickup.Collidable = true;
+        light.Visible = bloom.Visible = true;
+        return 0f;
+    }
+
+    /// <summary>A pickup used up: untouchable and unlit, then gone for good or waiting its respawn time.</summary>
+    public static float UseUp(Entity pickup, bool once, float respawnTime, VertexLight light, BloomPoint bloom) {
+        pickup.Collidable = false;
+        light.Visible = bloom.Visible = false;
+        if (!once)
+            return respawnTime;
+        pickup.RemoveSelf();
+        return 0f;
+    }
+
+    /// <summary>A pickup drawn bobbing on its sine, or its outline while used.</summary>
+    public static void DrawPickup(Entity pickup, string folder, SineWave sine) {
+        if (pickup.Collidable)
+            GFX.Game[folder + "idle00"].DrawCentered(pickup.Position + new Vector2(0f, sine.Value * 2f));
+        else
+            GFX.Game[folder + "outline"].DrawCentered(pickup.Position);
+    }
+
     /// <summary>The way from a hazard to the player, for Die.</summary>
     public static Vector2 Away(Entity from, Player player) {
         Vector2 direction = player.Center - from.Center;
@@ -94,14 +121,7 @@ public class Refill : Entity {
 
     public override void Update() {
         base.Update();
-        if (respawnTimer > 0f) {
-            respawnTimer -= Engine.DeltaTime;
-            if (respawnTimer <= 0f) {
-                respawnTimer = 0f;
-                Collidable = true;
-                light.Visible = bloom.Visible = true;
-            }
-        }
+        respawnTimer = Objects.Respawn(this, respawnTimer, light, bloom);
     }
 
     public void OnPlayer(Player player) => On.Celeste.Refill.CallOnPlayer(this, player, (s, p) => s.orig_OnPlayer(p));
@@ -118,12 +138,7 @@ public class Refill : Entity {
         if (!used)
             return;
         player.RefillStamina();
-        Collidable = false;
-        light.Visible = bloom.Visible = false;
-        if (oneUse)
-            RemoveSelf();
-        else
-            respawnTimer = RespawnTime;
+        respawnTimer = Objects.UseUp(this, oneUse, RespawnTime, light, bloom);
     }
 
     /// <summary>Draws the crystal bobbing on its sine, or its outline while used.</summary>
@@ -131,10 +146,7 @@ public class Refill : Entity {
 
     void orig_Render() {
         base.Render();
-        if (Collidable)
-            GFX.Game[folder + "idle00"].DrawCentered(Position + new Vector2(0f, sine.Value * 2f));
-        else
-            GFX.Game[folder + "outline"].DrawCentered(Position);
+        Objects.DrawPickup(this, folder, sine);
     }
 }
 
@@ -160,14 +172,7 @@ public class FlyFeather : Entity {
 
     public override void Update() {
         base.Update();
-        if (respawnTimer > 0f) {
-            respawnTimer -= Engine.DeltaTime;
-            if (respawnTimer <= 0f) {
-                respawnTimer = 0f;
-                Collidable = true;
-                light.Visible = bloom.Visible = true;
-            }
-        }
+        respawnTimer = Objects.Respawn(this, respawnTimer, light, bloom);
     }
 
     public void OnPlayer(Player player) => On.Celeste.FlyFeather.CallOnPlayer(this, player, (s, p) => s.orig_OnPlayer(p));
@@ -175,22 +180,14 @@ public class FlyFeather : Entity {
     /// <summary>Starts the player's star fly and is used up.</summary>
     void orig_OnPlayer(Player player) {
         player.StateMachine.State = Player.StStarFly;
-        Collidable = false;
-        light.Visible = bloom.Visible = false;
-        if (singleUse)
-            RemoveSelf();
-        else
-            respawnTimer = RespawnTime;
+        respawnTimer = Objects.UseUp(this, singleUse, RespawnTime, light, bloom);
     }
 
     public override void Render() => On.Celeste.FlyFeather.CallRender(this, s => s.orig_Render());
 
     void orig_Render() {
         base.Render();
-        if (Collidable)
-            GFX.Game["objects/flyFeather/idle00"].DrawCentered(Position + new Vector2(0f, sine.Value * 2f));
-        else
-            GFX.Game["objects/flyFeather/outline"].DrawCentered(Position);
+        Objects.DrawPickup(this, "objects/flyFeather/", sine);
     }
 }
 
