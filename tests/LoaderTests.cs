@@ -25,6 +25,9 @@ public class LoaderTests {
         Assert.Equal("0/1/-1/-1", CoopInput.Summary());
         Player first = Host.P(0), second = Host.P(1);
         Assert.Same(level, second.Scene);
+        // OnInputInitialize built the sets, so slot 1's can be lent to Input.
+        Assert.True(CoopInput.Push(1));
+        CoopInput.Pop();
 
         // Loaded: the camera target is the mod's, the middle of both players held within 80 of
         // the leader's own target (0 here), and a bubble's update runs the mod's, which floats
@@ -43,6 +46,8 @@ public class LoaderTests {
             Host.Step(60);
             Assert.InRange(second.Y, 159f, 161f);
             Assert.Equal(0f, first.CameraTarget.X);
+            // And the input sets are deregistered: there is none left to lend.
+            Assert.False(CoopInput.Push(1));
         }
         finally {
             Host.Load();
