@@ -1,7 +1,7 @@
 /*
  * Draws the co-op prompts on the HUD layer. While the restart is being held it shows a progress
  * bar; above each bubbled player that can pop it shows a bobbing jump prompt; and for each
- * controller-mode player whose centre is off screen it draws a coloured dot clamped to the screen
+ * active player whose centre is off screen it draws a coloured dot clamped to the screen
  * edge. Ensure adds one instance per level. Render maps world points into 1920x1080 HUD space
  * through ToScreen.
  */
