@@ -43,10 +43,13 @@ public static class Host {
     }
 
     /// <summary>A floor across the room at y 160, from x 0 to 320.</summary>
-    public static void Room(Level level) {
-        level.Bounds = new Rectangle(0, 0, 320, 180);
-        level.DefaultSpawnPoint = new Vector2(60, 160);
-        level.Add(new Solid(new Vector2(0, 160), 320, 20, true));
+    public static void Room(Level level) => Floor(level, 0, 320);
+
+    /// <summary>A room 180 high with a floor across it at y 160, the spawn 60 in from its left.</summary>
+    public static void Floor(Level level, int left, int width) {
+        level.Bounds = new Rectangle(left, 0, width, 180);
+        level.DefaultSpawnPoint = new Vector2(left + 60, 160);
+        level.Add(new Solid(new Vector2(left, 160), width, 20, true));
     }
 
     /// <summary>

@@ -10,15 +10,9 @@ using Xunit;
 namespace LocalCoop.Tests;
 
 public class LoaderTests {
-    static void WideRoom(Level level) {
-        level.Bounds = new Rectangle(0, 0, 640, 180);
-        level.DefaultSpawnPoint = new Vector2(60, 160);
-        level.Add(new Solid(new Vector2(0, 160), 640, 20, true));
-    }
-
     [Fact]
     public void LoadAttachesTheHooksAndUnloadDetachesThem() {
-        Level level = Host.Fresh(WideRoom);
+        Level level = Host.Fresh(l => Host.Floor(l, 0, 640));
         MInput.GamePads[1].Attached = true;
         Host.Step(2);
         Assert.Same(LocalCoopModule.Instance, Host.Module);

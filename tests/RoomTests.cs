@@ -13,11 +13,7 @@ using Xunit;
 namespace LocalCoop.Tests;
 
 public class RoomTests {
-    static void RoomB(Level level) {
-        level.Bounds = new Rectangle(320, 0, 320, 180);
-        level.DefaultSpawnPoint = new Vector2(380, 160);
-        level.Add(new Solid(new Vector2(320, 160), 320, 20, true));
-    }
+    static void RoomB(Level level) => Host.Floor(level, 320, 320);
 
     class Cue : Trigger {
         public CutsceneEntity Made;
