@@ -120,6 +120,7 @@ public static partial class Coop
                 if (player.Holding != null)
                     player.Drop();
                 player.Leader?.LoseFollowers();
+                player.Active = false;
                 player.RemoveSelf();
             }
             infos.Remove(player);
@@ -690,7 +691,7 @@ public static partial class Coop
             if (partner == null || !partner.InControl)
                 continue;
 
-            if (partner.onGround && partner.OnSafeGround && CanStandIn(partner))
+            if (partner.onGround && partner.OnSafeGround && StandsOnSafeGround(level, partner) && CanStandIn(partner))
             {
                 player.Collidable = true;
                 bool blocked = player.CollideCheck<Solid>(partner.Position);

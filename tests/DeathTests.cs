@@ -97,6 +97,23 @@ public class DeathTests {
     }
 
     [Fact]
+    public void TheoBreakingReloadsTheRoomOnce() {
+        Level level = Host.WithPads(1, 2);
+        Host.Seconds(1);
+        int loads = Loads() + 1;
+        TheoCrystal theo = new TheoCrystal(new Vector2(200, 160));
+        level.Add(theo);
+        Host.Step();
+        // Theo breaking kills a player, and that death reloads the room, once.
+        theo.Die();
+        Host.Seconds(1);
+        Assert.Equal(loads, Loads());
+        Assert.False(Coop.ForceRestart);
+        Host.Seconds(1);
+        Assert.Equal(loads, Loads());
+    }
+
+    [Fact]
     public void HazardsWaitOnlyForARestartingBodyAndDustGetsItsEyesBack() {
         Level level = Host.WithPads(1);
         Host.Seconds(1);

@@ -140,6 +140,20 @@ public class InputTests {
     }
 
     [Fact]
+    public void ABodyAnswersItsOwnersPadWhilePlayer2IsTheGamesPlayer() {
+        Level level = Host.WithPads(0, 1, 2);
+        Host.Seconds(1);
+        // Player 1 bubbles, so player 2 is the game's player; player 3's body answers pad 2 only.
+        Host.Tap(0, Buttons.Back);
+        PlayerDeadBody body = Host.P(2).Die(Vector2.Zero);
+        Host.Seconds(0.3f);
+        Host.Tap(1, Buttons.A);
+        Assert.Same(level, body.Scene);
+        Host.Tap(2, Buttons.A);
+        Assert.Null(body.Scene);
+    }
+
+    [Fact]
     public void AMissingPadKeepsItsSlotFor2Seconds() {
         Host.WithPads(1, 2);
         // Back within the grace, pad 1 keeps slot 1 and the grace starts over.

@@ -1,7 +1,9 @@
 /*
  * J1: the host loads the mod through everest.yaml, and unloading detaches every hook.
  */
+using System.IO;
 using Celeste;
+using Celeste.Mod;
 using Celeste.Mod.LocalCoop;
 using Microsoft.Xna.Framework;
 using Monocle;
@@ -46,5 +48,13 @@ public class LoaderTests {
         finally {
             Host.Load();
         }
+    }
+
+    [Fact]
+    public void AManifestWhoseDllIsMissingIsRefused() {
+        Host.Load();
+        string root = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(root, "everest.yaml"), "- Name: LocalCoop\n  DLL: bin/LocalCoop.dll\n");
+        Assert.Throws<FileNotFoundException>(() => ModLoader.Load(root));
     }
 }

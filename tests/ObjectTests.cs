@@ -141,6 +141,23 @@ public class ObjectTests {
     }
 
     [Fact]
+    public void APlayerWhosePadLeavesTouchesNobodysPickup() {
+        Level level = Host.Fresh(Pickups);
+        MInput.GamePads[1].Attached = MInput.GamePads[2].Attached = true;
+        Host.Step(2);
+        // Player 2 floats in its own feather, on the others' copies, until its pad's grace runs out.
+        Player second = Host.P(1);
+        MInput.GamePads[1].Attached = false;
+        for (int i = 0; i < 180 && second.Scene != null; i++) {
+            second.Position = new Vector2(280, 110);
+            Host.Step();
+        }
+        Assert.Null(Host.P(1));
+        FlyFeather[] feathers = All<FlyFeather>(level);
+        Assert.True(feathers[0].Collidable && feathers[2].Collidable);
+    }
+
+    [Fact]
     public void PlayersBumpEachOther() {
         Level level = Host.WithPads(1);
         Host.Settings.PlayerInteraction = true;

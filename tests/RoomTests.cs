@@ -55,6 +55,33 @@ public class RoomTests {
     }
 
     [Fact]
+    public void RidersWaitUntilTheLeaderStandsOnSafeGround() {
+        Level level = Host.WithPads(1);
+        // Room b's floor is unsafe for its first 140.
+        level.Rooms["b"] = l => {
+            l.Bounds = new Rectangle(320, 0, 320, 180);
+            l.Add(new Solid(new Vector2(320, 160), 140, 20, false));
+            l.Add(new Solid(new Vector2(460, 160), 180, 20, true));
+        };
+        Player first = Host.P(0);
+        first.Position = new Vector2(300, 160);
+        MInput.Keyboard.Press(Keys.Right);
+        for (int i = 0; i < 60 && !level.Transitioning; i++)
+            Host.Step();
+        MInput.Keyboard.Release(Keys.Right);
+        Host.Step(Level.TransitionFrames + 2);
+        Assert.Equal("b", level.Session.Level);
+        Assert.Equal(CoopMode.Bubble, Host.Info(1).Mode);
+
+        MInput.Keyboard.Press(Keys.Right);
+        for (int i = 0; i < 120 && first.X < 470f; i++)
+            Host.Step();
+        MInput.Keyboard.Release(Keys.Right);
+        Host.Step(10);
+        Assert.Equal(CoopMode.Active, Host.Info(1).Mode);
+    }
+
+    [Fact]
     public void WhoeverStartsACutsceneOrLookoutHoldsTheStage() {
         Level level = Host.WithPads(1);
         Host.Seconds(1);

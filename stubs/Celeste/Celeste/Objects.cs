@@ -441,7 +441,7 @@ public class DustGraphic : Component {
     }
 }
 
-/// <summary>Theo in his crystal; Die shatters it.</summary>
+/// <summary>Theo in his crystal; Die shatters it, which kills the level's player.</summary>
 public class TheoCrystal : Entity {
     public TheoCrystal(Vector2 position) : base(position) {
         Collider = new Hitbox(8f, 10f, -4f, -10f);
@@ -452,6 +452,7 @@ public class TheoCrystal : Entity {
     void orig_Die() {
         Collidable = false;
         Visible = false;
+        Scene?.Tracker.GetEntity<Player>()?.Die(Vector2.Zero, true);
         RemoveSelf();
     }
 

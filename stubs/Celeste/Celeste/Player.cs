@@ -587,8 +587,7 @@ namespace Celeste {
             if (finished)
                 return;
             timer += Engine.DeltaTime;
-            Binding confirm = Settings.Instance?.Confirm;
-            if (timer >= Duration || timer > 0.2f && confirm != null && confirm.Pressed(Input.gamepad, 0f))
+            if (timer >= Duration || timer > 0.2f && Input.MenuConfirm != null && Input.MenuConfirm.Pressed)
                 End();
         }
 

@@ -43,8 +43,13 @@ public static class ModLoader {
         Modules.Remove(module);
     }
 
-    /// <summary>An assembly of the same name already in the process is used, so statics are shared.</summary>
+    /// <summary>
+    /// A manifest whose DLL file is missing is refused; an assembly of the same name already in the
+    /// process is used, so statics are shared.
+    /// </summary>
     static Assembly LoadAssembly(string path) {
+        if (!File.Exists(path))
+            throw new FileNotFoundException("everest.yaml names a DLL that is not there", path);
         string name = Path.GetFileNameWithoutExtension(path);
         Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
         return loaded ?? Assembly.LoadFrom(Path.GetFullPath(path));
