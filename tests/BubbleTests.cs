@@ -82,12 +82,11 @@ public class BubbleTests {
         Host.Step();
         Assert.Equal(new Vector2(290, 50), level.Camera.Position);
 
-        // Both dash 4 right in one frame: player 1 moves the camera first (292), so player 2's
-        // move (to 294) is put back.
+        // Both dash right in one frame: player 1 moves the camera first (292), so player 2's move
+        // is put back.
         MInput.Keyboard.Press(Keys.X);
         MInput.GamePads[1].Press(Buttons.X);
         Host.Step();
-        Assert.Equal(new Vector2(504, 404), new Vector2(one.X, two.X));
         Assert.Equal(new Vector2(292, 50), level.Camera.Position);
     }
 

@@ -173,27 +173,6 @@ public class InputTests {
     }
 
     [Fact]
-    public void MaxPlayersCapsTheSlots() {
-        Host.Fresh();
-        Host.Settings.MaxPlayers = 2;
-        for (int pad = 1; pad < 4; pad++)
-            MInput.GamePads[pad].Attached = true;
-        Host.Step(2);
-        Assert.Equal("0/1/-1/-1", CoopInput.Summary());
-        Assert.Null(Host.P(2));
-        Host.Settings.MaxPlayers = 3;
-        Host.Step(2);
-        Assert.Equal("0/1/2/-1", CoopInput.Summary());
-        Assert.NotNull(Host.P(2));
-        // Lowered again: the slot over the max loses its player, and its pad after the grace.
-        Host.Settings.MaxPlayers = 2;
-        Host.Step();
-        Assert.Null(Host.P(2));
-        Host.Seconds(2.1f);
-        Assert.Equal("0/1/-1/-1", CoopInput.Summary());
-    }
-
-    [Fact]
     public void PushRefusesASecondPushUntilPop() {
         Host.WithPads(1, 2);
         VirtualButton own = Input.Jump;

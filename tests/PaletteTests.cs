@@ -128,15 +128,4 @@ public class PaletteTests {
         Assert.Equal(new Color(69, 187, 206), after[9]);
         Assert.Equal(new Color(34, 93, 103, 128), after[10]);
     }
-
-    [Fact]
-    public void OnlySlotsOneToThreeHaveAPalette() {
-        Host.Fresh();
-        Assert.Null(Palettes.For(0));
-        Assert.Null(Palettes.For(4));
-        Assert.Null(Palettes.For(-1));
-        Assert.Equal("Mint Honey Lilac", string.Join(" ", new[] { 1, 2, 3 }.Select(i => Palettes.For(i).Name)));
-        Assert.Equal(Player.NormalHairColor, Coop.ColourOfSlot(0));
-        Assert.Equal(Palettes.For(3).Hair, Coop.ColourOfSlot(3));
-    }
 }

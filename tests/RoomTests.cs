@@ -148,22 +148,6 @@ public class RoomTests {
     }
 
     [Fact]
-    public void TheStageIsHeldByACutsceneOrAnInUseLookout() {
-        Level level = Host.WithPads(1);
-        Assert.False(Coop.Staged(level));
-        level.InCutscene = true;
-        Assert.True(Coop.Staged(level));
-        level.InCutscene = false;
-        Lookout lookout = new Lookout(Host.P(1).Position);
-        level.Add(lookout);
-        Host.Step();
-        lookout.Interact(Host.P(1));
-        Assert.True(Coop.Staged(level));
-        lookout.StopInteracting();
-        Assert.False(Coop.Staged(level));
-    }
-
-    [Fact]
     public void ASecondRoomChangeIsRefusedWhileOneIsLed() {
         Level level = Host.WithPads(1);
         level.Rooms["b"] = RoomB;

@@ -1,6 +1,6 @@
 /*
  * Stand-in for what follows a player: the chasers BadelineOldsite (along the player's path, a
- * delay behind) and AngryOshiro, and Strawberry and Key, which trail a Leader through Follower.
+ * delay behind) and AngryOshiro, and Strawberry and Key, which join a Leader through Follower.
  */
 using System;
 using System.Collections;
@@ -92,11 +92,6 @@ public class AngryOshiro : Entity {
         if (target != null)
             X = Objects.Approach(X, target.X, Speed * Engine.DeltaTime);
     }
-
-    public override void Render() {
-        base.Render();
-        GFX.Game["characters/oshiro/boss00"].DrawCentered(Position);
-    }
 }
 
 /// <summary>Joins the Leader of a player that touches it; when let go it floats back to start.</summary>
@@ -124,11 +119,6 @@ public class Strawberry : Entity {
         if (Follower.Leader == null && Position != start)
             Position = Objects.Approach(Position, start, ReturnSpeed * Engine.DeltaTime);
     }
-
-    public override void Render() {
-        base.Render();
-        GFX.Game[Golden ? "collectables/goldberry/idle00" : "collectables/strawberry/normal00"].DrawCentered(Position);
-    }
 }
 
 /// <summary>Joins the Leader of a player that touches it, and stays where it is let go.</summary>
@@ -145,37 +135,19 @@ public class Key : Entity {
         if (Follower.Leader == null)
             player.Leader.GainFollower(Follower);
     }
-
-    public override void Render() {
-        base.Render();
-        GFX.Game["collectables/key/idle00"].DrawCentered(Position);
-    }
 }
 
-/// <summary>Makes its entity trail its Leader's entity, each follower a little further behind.</summary>
+/// <summary>Ties its entity to the Leader it follows.</summary>
 public class Follower : Component {
-    public const float CatchUp = 8f;
     public Leader Leader;
 
     public Follower() : base(true, false) {
     }
-
-    public override void Update() {
-        if (Leader?.Entity == null || Entity == null)
-            return;
-        Vector2 target = Leader.TrailPoint(Leader.Followers.IndexOf(this));
-        Entity.Position += (target - Entity.Position) * Math.Min(1f, CatchUp * Engine.DeltaTime);
-    }
 }
 
-/// <summary>Keeps followers and the trail of points its entity went through, newest first.</summary>
+/// <summary>Keeps the followers of its entity.</summary>
 public class Leader : Component {
-    public const float Step = 4f;
-    public const int Spacing = 3;
     public List<Follower> Followers = new List<Follower>();
-    /// <summary>Where followers hang relative to the entity's position.</summary>
-    public Vector2 Offset = new Vector2(0f, -16f);
-    readonly List<Vector2> trail = new List<Vector2>();
 
     public Leader() : base(true, false) {
     }
@@ -199,21 +171,5 @@ public class Leader : Component {
             if (follower.Leader == this)
                 follower.Leader = null;
         Followers.Clear();
-    }
-
-    public override void Update() {
-        Vector2 at = Entity.Position + Offset;
-        if (trail.Count == 0 || Vector2.Distance(trail[0], at) >= Step)
-            trail.Insert(0, at);
-        int keep = (Followers.Count + 1) * Spacing + 1;
-        if (trail.Count > keep)
-            trail.RemoveRange(keep, trail.Count - keep);
-    }
-
-    /// <summary>The point the follower at this place in line heads for.</summary>
-    public Vector2 TrailPoint(int place) {
-        if (trail.Count == 0)
-            return Entity.Position + Offset;
-        return trail[Math.Min((Math.Max(place, 0) + 1) * Spacing, trail.Count - 1)];
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's Level and the small level-side types the mod names: rooms built from
  * delegates, loading, reloading and room transitions, a camera that follows the primary player,
- * cutscenes, lookouts, triggers, tags, and recorded sound, dust and displacement effects.
+ * cutscenes, lookouts, triggers, tags, and recorded sound (dust and displacement draw nothing).
  */
 using System;
 using System.Collections.Generic;
@@ -23,22 +23,16 @@ namespace Monocle {
 
         public float X { get => Position.X; set => Position = new Vector2(value, Position.Y); }
         public float Y { get => Position.Y; set => Position = new Vector2(Position.X, value); }
-        public float Left => X;
-        public float Right => X + Width;
-        public float Top => Y;
-        public float Bottom => Y + Height;
     }
 
-    /// <summary>A named tag bit; each new tag takes the next bit.</summary>
+    /// <summary>A tag bit; each new tag takes the next bit.</summary>
     public class BitTag {
         static int next;
 
         public readonly int ID;
         public readonly int Value;
-        public readonly string Name;
 
-        public BitTag(string name) {
-            Name = name;
+        public BitTag() {
             ID = next++;
             Value = 1 << ID;
         }
@@ -49,16 +43,14 @@ namespace Monocle {
 
 namespace Celeste {
     public static class Tags {
-        public static readonly BitTag Global = new BitTag("global");
-        public static readonly BitTag HUD = new BitTag("hud");
-        public static readonly BitTag Persistent = new BitTag("persistent");
+        public static readonly BitTag Global = new BitTag();
+        public static readonly BitTag HUD = new BitTag();
     }
 
     public struct PlayerInventory {
         public bool Backpack;
 
         public static readonly PlayerInventory Default = new PlayerInventory { Backpack = true };
-        public static readonly PlayerInventory NoBackpack = new PlayerInventory { Backpack = false };
     }
 
     public class Session {
@@ -90,7 +82,6 @@ namespace Celeste {
         public bool SkippingCutscene;
         public PlayerDeadBody RetryPlayerCorpse;
 
-        Action<Level> onCutsceneSkip;
         string transitionTo;
         Vector2? transitionAt;
         Vector2 transitionCameraFrom;
@@ -139,7 +130,7 @@ namespace Celeste {
             foreach (Entity entity in new List<Entity>(Entities)) {
                 if (entity.TagCheck(Tags.Global))
                     continue;
-                if (keepTravellers && (entity is Player || entity.TagCheck(Tags.Persistent) || entity.Get<Follower>()?.Leader != null))
+                if (keepTravellers && (entity is Player || entity.Get<Follower>()?.Leader != null))
                     continue;
                 Remove(entity);
             }
@@ -238,34 +229,18 @@ namespace Celeste {
         void orig_StartCutscene(Action<Level> onSkip, bool fadeInOnSkip, bool endingChapterAfterCutscene, bool resetZoomOnSkip) {
             InCutscene = true;
             SkippingCutscene = false;
-            onCutsceneSkip = onSkip;
         }
 
         public void EndCutscene() {
             InCutscene = false;
             SkippingCutscene = false;
-            onCutsceneSkip = null;
         }
     }
 
-    /// <summary>Records each burst the mod asks for; nothing is drawn.</summary>
+    /// <summary>The screen's displacement effects; nothing is drawn here.</summary>
     public class DisplacementRenderer {
-        public class Burst {
-            public Vector2 Position;
-            public float Duration, RadiusFrom, RadiusTo, Alpha;
-            public Func<float, float> AlphaEaser, RadiusEaser;
-        }
-
-        public readonly List<Burst> Bursts = new List<Burst>();
-
-        public Burst AddBurst(Vector2 position, float duration, float radiusFrom, float radiusTo, float alpha = 1f,
+        public void AddBurst(Vector2 position, float duration, float radiusFrom, float radiusTo, float alpha = 1f,
             Func<float, float> alphaEaser = null, Func<float, float> radiusEaser = null) {
-            Burst burst = new Burst {
-                Position = position, Duration = duration, RadiusFrom = radiusFrom, RadiusTo = radiusTo, Alpha = alpha,
-                AlphaEaser = alphaEaser, RadiusEaser = radiusEaser,
-            };
-            Bursts.Add(burst);
-            return burst;
         }
     }
 
@@ -275,15 +250,14 @@ namespace Celeste {
 
         public static EventInstance Play(string path, Vector2 position) {
             Played.Add(path);
-            return new EventInstance(path);
+            return new EventInstance();
         }
     }
 
-    /// <summary>Records every dust burst.</summary>
+    /// <summary>Dust particles; nothing is drawn here.</summary>
     public static class Dust {
-        public static readonly List<(Vector2 Position, float Direction, int Count)> Bursts = new List<(Vector2, float, int)>();
-
-        public static void Burst(Vector2 position, float direction, int count = 1) => Bursts.Add((position, direction, count));
+        public static void Burst(Vector2 position, float direction, int count = 1) {
+        }
     }
 
     public static class Distort {
@@ -309,7 +283,7 @@ namespace Celeste {
         }
     }
 
-    /// <summary>A box the player enters and leaves; the player's update calls OnEnter, OnStay and OnLeave.</summary>
+    /// <summary>A box the player enters and leaves; the player's update calls OnEnter and OnLeave.</summary>
     public class Trigger : Entity {
         public bool Triggered;
         public bool PlayerIsInside;
@@ -324,17 +298,14 @@ namespace Celeste {
             PlayerIsInside = true;
         }
 
-        public virtual void OnStay(Player player) {
-        }
-
         public virtual void OnLeave(Player player) {
             PlayerIsInside = false;
         }
     }
 
     /// <summary>
-    /// A cutscene: added to a level it starts the level's cutscene and runs OnBegin; EndCutscene
-    /// runs OnEnd, ends the level's cutscene and removes the entity.
+    /// A cutscene: added to a level it starts the level's cutscene; EndCutscene ends the level's
+    /// cutscene and removes the entity.
     /// </summary>
     public class CutsceneEntity : Entity {
         public bool FadeInOnSkip;
@@ -364,20 +335,12 @@ namespace Celeste {
                 return;
             Running = true;
             Level.StartCutscene(level => EndCutscene(level), FadeInOnSkip, EndingChapterAfter, true);
-            OnBegin(Level);
-        }
-
-        public virtual void OnBegin(Level level) {
-        }
-
-        public virtual void OnEnd(Level level) {
         }
 
         public void EndCutscene(Level level, bool removeSelf = true) {
             if (!Running)
                 return;
             Running = false;
-            OnEnd(level);
             level.EndCutscene();
             if (removeSelf)
                 RemoveSelf();

@@ -13,26 +13,13 @@ namespace Celeste;
 
 /// <summary>A light around an entity; only whether it is Visible matters here.</summary>
 public class VertexLight : Component {
-    public Color Color;
-    public float Alpha;
-    public float StartRadius, EndRadius;
-
-    public VertexLight(Color color, float alpha, int startFade, int endFade) : base(false, true) {
-        Color = color;
-        Alpha = alpha;
-        StartRadius = startFade;
-        EndRadius = endFade;
+    public VertexLight() : base(false, true) {
     }
 }
 
 /// <summary>A glow around an entity; only whether it is Visible matters here.</summary>
 public class BloomPoint : Component {
-    public float Alpha;
-    public float Radius;
-
-    public BloomPoint(float alpha, float radius) : base(false, true) {
-        Alpha = alpha;
-        Radius = radius;
+    public BloomPoint() : base(false, true) {
     }
 }
 
@@ -115,8 +102,8 @@ public class Refill : Entity {
         Depth = -100;
         Add(new PlayerCollider(OnPlayer));
         Add(sine = new SineWave(0.6f));
-        Add(light = new VertexLight(Color.White, 1f, 16, 48));
-        Add(bloom = new BloomPoint(0.8f, 16f));
+        Add(light = new VertexLight());
+        Add(bloom = new BloomPoint());
     }
 
     public override void Update() {
@@ -166,8 +153,8 @@ public class FlyFeather : Entity {
         Collider = new Hitbox(20f, 20f, -10f, -10f);
         Add(new PlayerCollider(OnPlayer));
         Add(sine = new SineWave(0.6f));
-        Add(light = new VertexLight(Color.White, 1f, 16, 48));
-        Add(bloom = new BloomPoint(0.5f, 20f));
+        Add(light = new VertexLight());
+        Add(bloom = new BloomPoint());
     }
 
     public override void Update() {
@@ -215,8 +202,8 @@ public class Booster : Entity {
         Depth = -8500;
         Add(new PlayerCollider(OnPlayer));
         Add(sprite = Objects.MakeSprite(folder, ("loop", 0.1f, "loop"), ("idle", 0.1f, "idle"), ("inside", 0.1f, "inside"), ("pop", 0.08f, null)));
-        Add(light = new VertexLight(Color.White, 0.5f, 16, 32));
-        Add(bloom = new BloomPoint(0.1f, 16f));
+        Add(light = new VertexLight());
+        Add(bloom = new BloomPoint());
         outline = new Entity(position) { Depth = 8999 };
         Image image = new Image(GFX.Game["objects/booster/outline"]);
         image.Origin = new Vector2(image.Texture.Width / 2f, image.Texture.Height / 2f);
@@ -318,11 +305,6 @@ public class TrackSpinner : Entity {
         if (player.Die(Objects.Away(this, player)) != null)
             Moving = false;
     }
-
-    public override void Render() {
-        base.Render();
-        GFX.Game["danger/blade00"].DrawCentered(Position);
-    }
 }
 
 /// <summary>A blade circling a centre while Moving; kills on touch.</summary>
@@ -357,11 +339,6 @@ public class RotateSpinner : Entity {
         if (player.Die(Objects.Away(this, player)) != null)
             Moving = false;
     }
-
-    public override void Render() {
-        base.Render();
-        GFX.Game["danger/blade00"].DrawCentered(Position);
-    }
 }
 
 /// <summary>A ball sliding along a line while moving, turning back at solids and the room's edge; kills on touch.</summary>
@@ -393,11 +370,6 @@ public class Slider : Entity {
     void orig_OnPlayer(Player player) {
         if (player.Die(Objects.Away(this, player)) != null)
             moving = false;
-    }
-
-    public override void Render() {
-        base.Render();
-        GFX.Game["danger/slider00"].DrawCentered(Position);
     }
 }
 
@@ -431,14 +403,6 @@ public class DustGraphic : Component {
         blink = null;
         EyesOpen = true;
     }
-
-    public override void Render() {
-        if (Entity == null)
-            return;
-        GFX.Game["danger/dustcreature/base00"].DrawCentered(Entity.Position);
-        if (EyesOpen)
-            eyeTexture?.DrawCentered(Entity.Position);
-    }
 }
 
 /// <summary>Theo in his crystal; Die shatters it, which kills the level's player.</summary>
@@ -454,11 +418,6 @@ public class TheoCrystal : Entity {
         Visible = false;
         Scene?.Tracker.GetEntity<Player>()?.Die(Vector2.Zero, true);
         RemoveSelf();
-    }
-
-    public override void Render() {
-        base.Render();
-        GFX.Game["characters/theoCrystal/idle00"].DrawJustified(Position, new Vector2(0.5f, 1f), Color.White, 1f);
     }
 }
 
@@ -485,10 +444,5 @@ public class BadelineBoost : Entity {
             Collidable = false;
             RemoveSelf();
         }
-    }
-
-    public override void Render() {
-        base.Render();
-        GFX.Game["objects/badelineboost/idle00"].DrawCentered(Position);
     }
 }

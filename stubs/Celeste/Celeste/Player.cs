@@ -127,7 +127,7 @@ namespace Celeste {
             (Platform)CollideFirst<Solid>(Position + Vector2.UnitY) ?? CollideFirstOutside<JumpThru>(Position + Vector2.UnitY);
     }
 
-    /// <summary>The hair: a few nodes trailing from the head, drawn in Color.</summary>
+    /// <summary>The hair: a few nodes trailing from the head, in Color.</summary>
     public class PlayerHair : Component {
         public Color Color = Player.NormalHairColor;
         public List<Vector2> Nodes = new List<Vector2>();
@@ -148,11 +148,6 @@ namespace Celeste {
             for (int i = 1; i < Nodes.Count; i++)
                 Nodes[i] = Vector2.Lerp(Nodes[i], Nodes[i - 1] + step, 0.5f);
         }
-
-        public override void Render() {
-            for (int i = Nodes.Count - 1; i >= 0; i--)
-                Draw.Rect(Nodes[i].X - 2f, Nodes[i].Y - 2f, 4f, 4f, Color);
-        }
     }
 
     public class Player : Actor {
@@ -163,7 +158,7 @@ namespace Celeste {
         public const float MaxRun = 90f, RunAccel = 1000f, AirMult = 0.65f, Gravity = 900f, MaxFall = 160f;
         public const float JumpSpeed = -105f, JumpHBoost = 40f, JumpGraceTime = 0.1f, VarJumpTime = 0.2f, BounceSpeed = -140f;
         public const float DashSpeed = 240f, EndDashSpeed = 160f, DashTime = 0.15f;
-        public const float ClimbUpSpeed = -45f, ClimbDownSpeed = 80f, ClimbMaxStamina = 110f, WallJumpHSpeed = 130f;
+        public const float ClimbUpSpeed = -45f, ClimbDownSpeed = 80f, ClimbMaxStamina = 110f;
         public const float IntroRespawnTime = 0.6f, StarFlyTime = 2f, StarFlySpeed = 140f;
 
         public static Color NormalHairColor = new Color(172, 50, 50);
@@ -330,7 +325,7 @@ namespace Celeste {
             }
             if (moveX != 0)
                 Facing = (Facings)moveX;
-            if (GrabHeld && Speed.Y >= 0f && !Ducking && Stamina > 0f && WallAt((int)Facing)) {
+            if (GrabHeld && Speed.Y >= 0f && !Ducking && WallAt((int)Facing)) {
                 SetState(StClimb);
                 return;
             }
@@ -356,21 +351,15 @@ namespace Celeste {
             if (Input.Jump.Pressed) {
                 SetState(StNormal);
                 Jump();
-                if (Input.MoveX.Value == -facing)
-                    Speed.X = -facing * WallJumpHSpeed;
                 return;
             }
-            int moveY = Input.MoveY.Value;
-            if (!GrabHeld || Stamina <= 0f || !WallAt(facing)) {
-                // Climbing up over the top of a wall hops onto it.
-                if (moveY < 0 && Stamina > 0f && GrabHeld)
-                    Speed = new Vector2(facing * 60f, JumpSpeed);
+            if (!GrabHeld || !WallAt(facing)) {
                 SetState(StNormal);
                 return;
             }
+            int moveY = Input.MoveY.Value;
             Speed.X = 0f;
             Speed.Y = moveY < 0 ? ClimbUpSpeed : moveY > 0 ? ClimbDownSpeed : 0f;
-            Stamina -= (moveY < 0 ? 45f : 10f) * dt;
         }
 
         void StartDash() {
@@ -444,9 +433,7 @@ namespace Celeste {
                     trigger.Triggered = true;
                     trigger.PlayerIsInside = true;
                     trigger.OnEnter(this);
-                } else if (inside)
-                    trigger.OnStay(this);
-                else if (triggersInside.Remove(trigger)) {
+                } else if (!inside && triggersInside.Remove(trigger)) {
                     trigger.Triggered = false;
                     trigger.PlayerIsInside = false;
                     trigger.OnLeave(this);
@@ -561,19 +548,15 @@ namespace Celeste {
         }
     }
 
-    /// <summary>What a death leaves: a burst that ends after a moment (or on a Confirm press) and reloads the room.</summary>
+    /// <summary>What a death leaves: a body that ends after a moment (or on a Confirm press) and reloads the room.</summary>
     public class PlayerDeadBody : Entity {
         public const float Duration = 0.8f;
 
         public bool finished;
         public bool HasGolden;
-        readonly Vector2 direction;
-        readonly Color color;
         float timer;
 
         public PlayerDeadBody(Player player, Vector2 direction) : base(player.Position) {
-            this.direction = direction;
-            color = player.Hair.Color;
             Depth = -100;
             foreach (Follower follower in player.Leader.Followers)
                 if (follower.Entity is Strawberry berry && berry.Golden)
@@ -601,11 +584,6 @@ namespace Celeste {
                 level.Reload();
             else
                 RemoveSelf();
-        }
-
-        public override void Render() {
-            float t = Math.Min(1f, timer / Duration);
-            Draw.Circle(Position + new Vector2(0f, -6f) + direction * 8f * t, 4f + 20f * t, color, 8);
         }
     }
 }

@@ -3,7 +3,6 @@
  * loader creates the module and its settings and calls these; the menu reads the attributes.
  */
 using System;
-using System.Collections.Generic;
 
 namespace Celeste.Mod;
 
@@ -33,7 +32,6 @@ public class EverestModuleMetadata {
     public string Name { get; set; }
     public string Version { get; set; }
     public string DLL { get; set; }
-    public List<EverestModuleMetadata> Dependencies { get; set; } = new List<EverestModuleMetadata>();
 }
 
 /// <summary>The dialog key of the line shown under an option in the mod menu.</summary>

@@ -12,8 +12,6 @@ using YamlDotNet.Serialization;
 namespace Celeste.Mod;
 
 public static class ModLoader {
-    public static readonly List<EverestModule> Modules = new List<EverestModule>();
-
     /// <summary>Loads the first code mod listed in root/everest.yaml and returns its module.</summary>
     public static EverestModule Load(string root) {
         var deserializer = new DeserializerBuilder().IgnoreUnmatchedProperties().Build();
@@ -34,13 +32,11 @@ public static class ModLoader {
         module.Load();
         Input.Initialize();
         module.OnInputInitialize();
-        Modules.Add(module);
         return module;
     }
 
     public static void Unload(EverestModule module) {
         module.Unload();
-        Modules.Remove(module);
     }
 
     /// <summary>

@@ -137,11 +137,6 @@ namespace MonoMod.RuntimeDetour {
 namespace FMOD.Studio {
     /// <summary>What Audio.Play hands back; the mod ignores it.</summary>
     public class EventInstance {
-        public string Path { get; }
-
-        public EventInstance(string path) {
-            Path = path;
-        }
     }
 }
 

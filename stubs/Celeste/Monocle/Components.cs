@@ -1,6 +1,7 @@
 /*
  * Stand-in for Monocle's SineWave, Coroutine and Tween components: a counter that runs with game
- * time, an enumerator stepped once a frame (floats wait, nested enumerators run inside), a timed tween.
+ * time, an enumerator stepped once a frame (floats wait, nested enumerators run inside), and the
+ * tween's type alone.
  */
 using System;
 using System.Collections;
@@ -33,8 +34,6 @@ public class Coroutine : Component {
     readonly bool removeOnComplete;
     float waitTimer;
 
-    public bool Finished { get; private set; }
-
     public Coroutine(IEnumerator functionCall, bool removeOnComplete = true) : base(true, false) {
         this.removeOnComplete = removeOnComplete;
         stack.Push(functionCall);
@@ -64,36 +63,14 @@ public class Coroutine : Component {
             }
             return;
         }
-        Finished = true;
         Active = false;
         if (removeOnComplete)
             RemoveSelf();
     }
 }
 
-/// <summary>Runs for Duration seconds, calling OnUpdate each frame and OnComplete at the end, then removes itself.</summary>
+/// <summary>A timed tween; the mod only names the type.</summary>
 public class Tween : Component {
-    public float Duration;
-    public float TimeLeft;
-    public Action<Tween> OnUpdate;
-    public Action<Tween> OnComplete;
-
-    public Tween(float duration, Action<Tween> onUpdate = null, Action<Tween> onComplete = null) : base(true, false) {
-        Duration = TimeLeft = duration;
-        OnUpdate = onUpdate;
-        OnComplete = onComplete;
-    }
-
-    /// <summary>How far through it is, 0 to 1.</summary>
-    public float Percent => Duration <= 0f ? 1f : MathHelper.Clamp(1f - TimeLeft / Duration, 0f, 1f);
-
-    public override void Update() {
-        TimeLeft = Math.Max(0f, TimeLeft - Engine.DeltaTime);
-        OnUpdate?.Invoke(this);
-        if (TimeLeft > 0f)
-            return;
-        OnComplete?.Invoke(this);
-        Active = false;
-        RemoveSelf();
+    public Tween() : base(true, false) {
     }
 }

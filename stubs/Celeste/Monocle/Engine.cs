@@ -15,7 +15,6 @@ public class Engine : Game {
     public static float RawDeltaTime { get; private set; } = 1f / 60f;
     public static float DeltaTime { get; private set; } = 1f / 60f;
     public static float TimeRate { get; set; } = 1f;
-    public static ulong FrameCounter { get; private set; }
 
     public Engine() {
         if (Environment.GetEnvironmentVariable("SDL_VIDEODRIVER") == null)
@@ -32,7 +31,6 @@ public class Engine : Game {
     public static void Step() {
         RawDeltaTime = 1f / 60f;
         DeltaTime = RawDeltaTime * TimeRate;
-        FrameCounter++;
         MInput.Update();
         Scene scene = Scene;
         if (scene == null)

@@ -87,8 +87,6 @@ public class Entity {
 
     public bool TagCheck(int tag) => (Tag & tag) != 0;
 
-    public void AddTag(int tag) => Tag |= tag;
-
     /// <summary>The collider's box at a given position of the entity.</summary>
     public Rectangle BoxAt(Vector2 at) {
         if (Collider == null)
@@ -127,15 +125,6 @@ public class Entity {
             if (entity.Collidable && !CollideCheck(entity, Position) && CollideCheck(entity, at))
                 return (T)entity;
         return null;
-    }
-
-    public List<T> CollideAll<T>() where T : Entity {
-        List<T> hits = new List<T>();
-        if (Scene != null)
-            foreach (Entity entity in Scene.Tracker.GetEntities<T>())
-                if (entity.Collidable && CollideCheck(entity, Position))
-                    hits.Add((T)entity);
-        return hits;
     }
 }
 
@@ -183,8 +172,6 @@ public class ComponentList : IEnumerable<Component> {
     public ComponentList(Entity entity) {
         this.entity = entity;
     }
-
-    public int Count => components.Count;
 
     public void Add(Component component) {
         if (component.Entity != null || components.Contains(component))

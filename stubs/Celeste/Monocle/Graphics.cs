@@ -65,8 +65,6 @@ public class MTexture {
 
     public Vector2 Center => new Vector2(Width / 2f, Height / 2f);
 
-    public void Draw(Vector2 position) => Draw(position, Vector2.Zero, Color.White, Vector2.One);
-
     public void Draw(Vector2 position, Vector2 origin, Color color, Vector2 scale) =>
         Monocle.Draw.Record("Texture", AtlasPath, position - origin * scale, new Vector2(Width, Height) * scale, color);
 
@@ -76,9 +74,6 @@ public class MTexture {
 
     public void DrawCentered(Vector2 position, Color color, float scale) =>
         Draw(position, Center, color, Vector2.One * scale);
-
-    public void DrawJustified(Vector2 position, Vector2 justify, Color color, float scale) =>
-        Draw(position, new Vector2(Width * justify.X, Height * justify.Y), color, Vector2.One * scale);
 
     public override string ToString() => AtlasPath;
 }
@@ -100,10 +95,7 @@ public class Atlas {
                 missing[path] = texture = new MTexture(new MTexture(Blank), path, new Rectangle(0, 0, 8, 8), Vector2.Zero, 8, 8);
             return texture;
         }
-        set => textures[path] = value;
     }
-
-    public bool Has(string path) => textures.ContainsKey(path);
 
     public void Add(string path, MTexture texture) => textures[path] = texture;
 
@@ -126,7 +118,6 @@ public class GraphicsComponent : Component {
     public Vector2 Position;
     public Vector2 Origin;
     public Vector2 Scale = Vector2.One;
-    public float Rotation;
     public Color Color = Color.White;
 
     public GraphicsComponent(bool active) : base(active, true) {

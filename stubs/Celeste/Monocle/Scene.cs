@@ -61,8 +61,6 @@ public class EntityList : IEnumerable<Entity> {
         this.scene = scene;
     }
 
-    public int Count => entities.Count;
-
     public void Add(Entity entity) {
         removing.Remove(entity);
         if (!adding.Contains(entity) && !entities.Contains(entity))
