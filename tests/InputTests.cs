@@ -30,6 +30,15 @@ public class InputTests {
         level.Add(new Solid(new Vector2(64, 0), 256, 160, true));
     }
 
+    /// <summary>Past its first 0.2 s, A on another pad leaves the body alone and A on its own pad ends it.</summary>
+    static void OnlyItsOwnPadEnds(Level level, PlayerDeadBody body, int otherPad, int ownPad) {
+        Host.Seconds(0.3f);
+        Host.Tap(otherPad, Buttons.A);
+        Assert.Same(level, body.Scene);
+        Host.Tap(ownPad, Buttons.A);
+        Assert.Null(body.Scene);
+    }
+
     [Fact]
     public void PadsClaimTheLowestFreeSlotButNotP1sPad() {
         Host.Fresh();
@@ -131,12 +140,7 @@ public class InputTests {
         Assert.Equal(Player.StNormal, Host.P(0).StateMachine.State);
 
         // Player 2's body reads Confirm on pad 1 only.
-        PlayerDeadBody body = Host.P(1).Die(Vector2.Zero);
-        Host.Seconds(0.3f);
-        Host.Tap(2, Buttons.A);
-        Assert.Same(level, body.Scene);
-        Host.Tap(1, Buttons.A);
-        Assert.Null(body.Scene);
+        OnlyItsOwnPadEnds(level, Host.P(1).Die(Vector2.Zero), 2, 1);
     }
 
     [Fact]
@@ -145,12 +149,7 @@ public class InputTests {
         Host.Seconds(1);
         // Player 1 bubbles, so player 2 is the game's player; player 3's body answers pad 2 only.
         Host.Tap(0, Buttons.Back);
-        PlayerDeadBody body = Host.P(2).Die(Vector2.Zero);
-        Host.Seconds(0.3f);
-        Host.Tap(1, Buttons.A);
-        Assert.Same(level, body.Scene);
-        Host.Tap(2, Buttons.A);
-        Assert.Null(body.Scene);
+        OnlyItsOwnPadEnds(level, Host.P(2).Die(Vector2.Zero), 1, 2);
     }
 
     [Fact]

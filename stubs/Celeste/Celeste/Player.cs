@@ -570,7 +570,7 @@ namespace Celeste {
             if (finished)
                 return;
             timer += Engine.DeltaTime;
-            if (timer >= Duration || timer > 0.2f && Input.MenuConfirm != null && Input.MenuConfirm.Pressed)
+            if (timer >= Duration || timer > 0.2f && Input.MenuConfirm?.Pressed == true)
                 End();
         }
 
