@@ -1,6 +1,6 @@
 /*
  * Stand-in for what follows a player: the chasers BadelineOldsite (along the player's path, a
- * delay behind) and AngryOshiro, and Strawberry and Key, which join a Leader through Follower.
+ * delay behind) and AngryOshiro, and Strawberry and Key, which trail a Leader through Follower.
  */
 using System;
 using System.Collections;
@@ -137,17 +137,30 @@ public class Key : Entity {
     }
 }
 
-/// <summary>Ties its entity to the Leader it follows.</summary>
+/// <summary>Makes its entity trail its Leader's entity, each follower a little further behind.</summary>
 public class Follower : Component {
+    public const float CatchUp = 8f;
     public Leader Leader;
 
     public Follower() : base(true, false) {
     }
+
+    public override void Update() {
+        if (Leader?.Entity == null || Entity == null)
+            return;
+        Vector2 target = Leader.TrailPoint(Leader.Followers.IndexOf(this));
+        Entity.Position += (target - Entity.Position) * Math.Min(1f, CatchUp * Engine.DeltaTime);
+    }
 }
 
-/// <summary>Keeps the followers of its entity.</summary>
+/// <summary>Keeps followers and the trail of points its entity went through, newest first.</summary>
 public class Leader : Component {
+    public const float Step = 4f;
+    public const int Spacing = 3;
     public List<Follower> Followers = new List<Follower>();
+    /// <summary>Where followers hang relative to the entity's position.</summary>
+    public Vector2 Offset = new Vector2(0f, -16f);
+    readonly List<Vector2> trail = new List<Vector2>();
 
     public Leader() : base(true, false) {
     }
@@ -171,5 +184,21 @@ public class Leader : Component {
             if (follower.Leader == this)
                 follower.Leader = null;
         Followers.Clear();
+    }
+
+    public override void Update() {
+        Vector2 at = Entity.Position + Offset;
+        if (trail.Count == 0 || Vector2.Distance(trail[0], at) >= Step)
+            trail.Insert(0, at);
+        int keep = (Followers.Count + 1) * Spacing + 1;
+        if (trail.Count > keep)
+            trail.RemoveRange(keep, trail.Count - keep);
+    }
+
+    /// <summary>The point the follower at this place in line heads for.</summary>
+    public Vector2 TrailPoint(int place) {
+        if (trail.Count == 0)
+            return Entity.Position + Offset;
+        return trail[Math.Min((Math.Max(place, 0) + 1) * Spacing, trail.Count - 1)];
     }
 }
