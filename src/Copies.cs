@@ -55,9 +55,9 @@ namespace Celeste.Mod.LocalCoop {
 			return info == null || info.Slot == tag.Slot;
 		}
 
-		// forget the groups; the next Sync rebuilds them
+		// untag the groups and take their copies away; the next Sync rebuilds them
 		public static void Reset() {
-			groups.Clear();
+			RemoveAll();
 			Dirty = true;
 		}
 

@@ -265,6 +265,9 @@ public class ObjectTests {
         Host.Step();
         Copies.Sync(level);
         Host.Step();
+        // A reset with the copies still in the level regroups them on the next Sync.
+        Copies.Reset();
+        Host.Step();
         Assert.Equal(new[] { -1, 0, 1, 2 }, All<Refill>(level).Select(Copies.OwnerOf));
         Booster copy = All<Booster>(level)[1];
         Assert.Equal(1, Copies.OwnerOf(copy));
