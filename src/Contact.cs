@@ -21,17 +21,17 @@ namespace Celeste.Mod.LocalCoop
         /// Set when an overlap began while a body was unsolid or in grace. It is cleared only when
         /// the pair stops overlapping or either body stops being collidable.
         /// </summary>
-        private static readonly bool[,] ghost = new bool[4, 4];
+        private static readonly bool[,] ghost = new bool[Coop.Slots, Coop.Slots];
         /// <summary>
         /// Seconds until this pair can boop or knock again: 0.12 after a head bounce and 0.2 after
         /// a dash knock.
         /// </summary>
-        private static readonly float[,] cooldown = new float[4, 4];
+        private static readonly float[,] cooldown = new float[Coop.Slots, Coop.Slots];
         /// <summary>
         /// Seconds of pass-through left per slot. The countdown can dip slightly below zero, and
         /// only positive values count.
         /// </summary>
-        private static readonly float[] grace = new float[4];
+        private static readonly float[] grace = new float[Coop.Slots];
 
         /// <summary>
         /// Compared against squared center distance, so the partner must be within 16 units of the
@@ -76,13 +76,13 @@ namespace Celeste.Mod.LocalCoop
         {
             PopBubbles(level);
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Coop.Slots; i++)
                 if (grace[i] > 0f)
                     grace[i] -= Engine.DeltaTime;
 
-            for (int a = 0; a < 4; a++)
+            for (int a = 0; a < Coop.Slots; a++)
             {
-                for (int b = a + 1; b < 4; b++)
+                for (int b = a + 1; b < Coop.Slots; b++)
                 {
                     // This ticks before the activity check, so a pair's cooldown still runs out
                     // while a slot is inactive.
@@ -124,14 +124,14 @@ namespace Celeste.Mod.LocalCoop
         // A live partner drifting through a bubble pops it.
         private static void PopBubbles(Level level)
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Coop.Slots; i++)
             {
                 Player p = Coop.Players[i];
                 PlayerInfo info = Coop.Info(p);
                 if (info == null || info.Mode != CoopMode.Bubble || !Coop.Alive(p, level) || !Coop.CanPop(level, p, info))
                     continue;
 
-                for (int j = 0; j < 4; j++)
+                for (int j = 0; j < Coop.Slots; j++)
                 {
                     if (j == i || !Coop.SlotActive(j, level))
                         continue;

@@ -234,16 +234,17 @@ public static partial class Coop
     }
 
     /// <summary>
-    /// Leaves the player passive: nothing held, state machine unlocked and in state 0, triggers
-    /// left, at rest and uncollidable, visible only as a bubble. Home is cleared, so only a caller
-    /// that sets it afterwards, as BeginLookout does, gives a return spot.
+    /// Leaves the player passive: nothing held, state machine unlocked and in the normal state,
+    /// triggers left, at rest and uncollidable, visible only as a bubble. Home is cleared, so only a
+    /// caller that sets it afterwards, as BeginLookout does, gives a return spot.
     /// </summary>
     static void Deactivate(Player player, PlayerInfo info, CoopMode mode)
     {
         if (player.Holding != null) player.Drop();
-        // The machine is unlocked before the state is set, so the change to state 0 goes through.
+        // The machine is unlocked before the state is set, so the change to the normal state goes
+        // through.
         player.StateMachine.Locked = false;
-        if (player.StateMachine.State != 0) player.StateMachine.State = 0;
+        if (player.StateMachine.State != Player.StNormal) player.StateMachine.State = Player.StNormal;
         if (player.Scene != null) player.CleanUpTriggers();
         player.Speed = Vector2.Zero;
         player.onGround = false;
@@ -271,7 +272,7 @@ public static partial class Coop
         player.Collidable = true;
         player.Visible = true;
         player.StateMachine.Locked = false;
-        player.StateMachine.State = 0;
+        player.StateMachine.State = Player.StNormal;
         player.ZeroRemainderX();
         player.ZeroRemainderY();
         player.RefillDash();
@@ -299,7 +300,7 @@ public static partial class Coop
 
     /// <summary>In control and in one of the ordinary movement states.</summary>
     static bool CanStandIn(Player lead) =>
-        lead.InControl && lead.StateMachine.State is 0 or 1 or 2 or 3;
+        lead.InControl && lead.StateMachine.State is Player.StNormal or Player.StClimb or Player.StDash or Player.StSwim;
 
     /// <summary>Whether the player rests on safe ground that no blocker has claimed.</summary>
     static bool StandsOnSafeGround(Level level, Player p)

@@ -20,7 +20,7 @@ namespace Celeste.Mod.LocalCoop {
 		/// </summary>
 		private delegate Binding Filter(Binding source);
 
-		private const int MaxSlots = 4;
+		private const int MaxSlots = Coop.Slots;
 
 		// seconds of its pad being gone before a slot gives up and lets go, so the
 		// pad can be offered to an added player

@@ -20,7 +20,7 @@ namespace Celeste.Mod.LocalCoop {
 		/// </summary>
 		public static bool Dirty;
 
-		private const int MaxSlots = 4;
+		private const int MaxSlots = Coop.Slots;
 
 		private class Group {
 			public readonly Entity[] Members = new Entity[MaxSlots];

@@ -90,7 +90,7 @@ public static class LevelHooks {
         // pad (negative) and the pad already asked. Example: asking pad 0 when slots 1 and 2 own
         // pads 1 and 3 also queries pads 1 and 3.
         if (CoopInput.Shares(self, gamepadIndex))
-            for (int slot = 1; slot < 4; slot++) {
+            for (int slot = 1; slot < Coop.Slots; slot++) {
                 int owner = CoopInput.PadOf(slot);
                 if (owner >= 0 && owner != gamepadIndex && orig.Invoke(self, owner, threshold))
                     return true;
@@ -108,7 +108,7 @@ public static class LevelHooks {
             return true;
 
         if (CoopInput.Shares(self, gamepadIndex))
-            for (int slot = 1; slot < 4; slot++) {
+            for (int slot = 1; slot < Coop.Slots; slot++) {
                 int owner = CoopInput.PadOf(slot);
                 if (owner >= 0 && owner != gamepadIndex && orig.Invoke(self, owner, threshold))
                     return true;
@@ -126,7 +126,7 @@ public static class LevelHooks {
             return true;
 
         if (CoopInput.Shares(self, gamepadIndex))
-            for (int slot = 1; slot < 4; slot++) {
+            for (int slot = 1; slot < Coop.Slots; slot++) {
                 int owner = CoopInput.PadOf(slot);
                 if (owner >= 0 && owner != gamepadIndex && orig.Invoke(self, owner, threshold))
                     return true;

@@ -60,12 +60,12 @@ public static class Palettes
     /// frames. Because it is static, each frame is recoloured once and the copy is shared by every
     /// sprite of that slot.
     /// </summary>
-    private static readonly Dictionary<MTexture, MTexture>[] maps = new Dictionary<MTexture, MTexture>[4];
+    private static readonly Dictionary<MTexture, MTexture>[] maps = new Dictionary<MTexture, MTexture>[Coop.Slots];
     /// <summary>
     /// Holds every sheet made for a slot, in creation order. Its count also numbers the next
     /// sheet's name.
     /// </summary>
-    private static readonly List<VirtualTexture>[] pages = new List<VirtualTexture>[4];
+    private static readonly List<VirtualTexture>[] pages = new List<VirtualTexture>[Coop.Slots];
 
     /// <summary>The palette assigned to a slot, null for the original.</summary>
     public static Palette For(int slot)
