@@ -204,7 +204,7 @@ namespace Celeste.Mod.LocalCoop
 
             lower.Sprite.Scale = new Vector2(1.4f, 0.6f);
             Audio.Play("event:/game/general/thing_booped", upper.Position);
-            Dust.Burst(upper.BottomCenter, -(float)Math.PI / 2f, 4);
+            Dust.Burst(upper.BottomCenter, -MathHelper.PiOver2, 4);
         }
 
         private static void SideBySide(Level level, int a, Player pa, int b, Player pb, float penX)

@@ -144,18 +144,18 @@ public static partial class Coop
         for (int i = 0; i < Slots; i++)
         {
             var player = Players[i];
-            var pi = slotInfo[i];
-            if (ReferenceEquals(player, keep) || pi == null || !Alive(player, level))
+            var info = slotInfo[i];
+            if (ReferenceEquals(player, keep) || info == null || !Alive(player, level))
                 continue;
-            if (pi.Mode == CoopMode.Active)
-                Deactivate(player, pi, CoopMode.Tucked);
-            else if (pi.Mode == CoopMode.Bubble)
+            if (info.Mode == CoopMode.Active)
+                Deactivate(player, info, CoopMode.Tucked);
+            else if (info.Mode == CoopMode.Bubble)
             {
                 // A bubble is already deactivated; it is only hidden.
-                pi.Mode = CoopMode.Tucked;
-                pi.ModeTime = 0f;
-                pi.ReleaseWait = 0f;
-                pi.AutoDrop = false;
+                info.Mode = CoopMode.Tucked;
+                info.ModeTime = 0f;
+                info.ReleaseWait = 0f;
+                info.AutoDrop = false;
                 player.Visible = false;
             }
         }

@@ -18,12 +18,11 @@ public static partial class Coop
     public static void SyncTriggers(Level level, Player self)
     {
         var inside = self.triggersInside;
-        foreach (Entity trigger in level.Tracker.GetEntities<Trigger>())
+        foreach (Trigger trigger in level.Tracker.GetEntities<Trigger>())
         {
-            var t = (Trigger)trigger;
-            bool contains = inside.Contains(t);
-            t.Triggered = contains;
-            t.PlayerIsInside = contains;
+            bool contains = inside.Contains(trigger);
+            trigger.Triggered = contains;
+            trigger.PlayerIsInside = contains;
         }
     }
 
@@ -40,16 +39,15 @@ public static partial class Coop
             if (Alive(Players[i], level))
                 insideSets[count++] = Players[i].triggersInside;
 
-        foreach (Entity trigger in level.Tracker.GetEntities<Trigger>())
+        foreach (Trigger trigger in level.Tracker.GetEntities<Trigger>())
         {
-            var t = (Trigger)trigger;
             bool inside = false;
             // A trigger stays entered while any living player's set contains it, so one player
             // leaving does not clear it for the others.
             for (int i = 0; i < count && !inside; i++)
-                inside = insideSets[i].Contains(t);
-            t.Triggered = inside;
-            t.PlayerIsInside = inside;
+                inside = insideSets[i].Contains(trigger);
+            trigger.Triggered = inside;
+            trigger.PlayerIsInside = inside;
         }
     }
 

@@ -364,8 +364,7 @@ public static partial class Coop
                 if (active < 2) target = null;
             }
         }
-        var fallback = DefaultPrimary(level);
-        target ??= fallback;
+        target ??= DefaultPrimary(level);
         // When the target already holds the context the existing push stays, avoiding a pop and
         // push of the same slot.
         if (target == null || target == Context)

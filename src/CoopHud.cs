@@ -19,7 +19,7 @@ namespace Celeste.Mod.LocalCoop {
 		public CoopHud() {
 			// HUD draws it in the GUI pass and Global keeps it across room transitions within the
 			// level.
-			Tag = (int) Tags.HUD | (int) Tags.Global;
+			Tag = Tags.HUD | Tags.Global;
 			Depth = -100;
 		}
 

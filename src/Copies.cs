@@ -220,7 +220,7 @@ namespace Celeste.Mod.LocalCoop {
 
 			// dots are 5 px apart, centred under the entity and 11 px down; ahead counts only
 			// present members, e.g. with 3 present the third gets floor((2 - 1) * 5) - 1 = 4
-			Vector2 at = entity.Position + new Vector2((float) System.Math.Floor((ahead - (live - 1) / 2f) * 5f) - 1, 11);
+			Vector2 at = entity.Position + new Vector2((float) Math.Floor((ahead - (live - 1) / 2f) * 5f) - 1, 11);
 			Draw.Rect(at.X - 1, at.Y - 1, 4, 4, Color.Black);
 			Draw.Rect(at.X, at.Y, 2, 2, Coop.ColourOfSlot(tag.Slot));
 		}

@@ -21,7 +21,7 @@ namespace Celeste.Mod.LocalCoop {
 			public float Until;
 		}
 
-		private static readonly List<Monocle.Entity> halted = new List<Monocle.Entity>();
+		private static readonly List<Entity> halted = new List<Entity>();
 		private static readonly List<Dazed> dazed = new List<Dazed>();
 
 		public static void Reset() {
